@@ -17,6 +17,7 @@ using AgentManager.BLL.Tools;
 using AgentManager.BLL.ViewModels;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using ConstantManager = AgentManager.BLL;
 
 namespace AgentManager.BLL.Services
 {
@@ -76,8 +77,8 @@ namespace AgentManager.BLL.Services
                                            string folderOutStandard1,
                                            string folderOutClient2,
                                            string folderOutStandard2,
-                                           bool isEnabledBackupKeepingTime, 
-                                           int backupKeepingTimeInDays)
+                                           bool isEnabledBackupKeepingTime = false, 
+                                           int backupKeepingTimeInDays = 0)
         {
             var result = true;
             List<(string, string, string)> foldersIn = new List<(string, string, string)>();

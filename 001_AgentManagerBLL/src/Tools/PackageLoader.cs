@@ -39,10 +39,10 @@ namespace AgentManager.BLL.Tools
             {
                 foreach (var productName in regHKLM.GetSubKeyNames())
                 {
-                    if (productName == _agentProductName)
+                    if (string.Equals(productName, _agentProductName, System.StringComparison.OrdinalIgnoreCase))
                     {
-                        // Only the first subkey whose name matches exactly is examined, because of
-                        // the break after the loop.
+                        // Only the first subkey whose name matches, ignoring case as registry key
+                        // names do, is examined, because of the break after the loop.
                         RegistryKey regProduct = regHKLM.OpenSubKey($"{productName}\\Configuration", false);
                         if (regProduct == null)
                             continue;

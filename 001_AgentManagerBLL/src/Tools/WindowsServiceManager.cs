@@ -8,6 +8,8 @@ using AgentManager.BLL.EventAggregator;
 using System.Diagnostics;
 using RunProcessAsTask;
 using System.Threading;
+using System.Configuration;
+using System.IO;
 
 namespace AgentManager.BLL.Tools
 {
@@ -112,7 +114,7 @@ namespace AgentManager.BLL.Tools
         /// <summary>
         /// Waits the full timeout on the calling thread, then reads all of standard output.
         /// ReadToEnd returns only once sc.exe closes the stream, so a zero timeout still gets the
-        /// whole output.
+        /// whole output; the exit code is read once sc.exe has exited.
         /// </summary>
         public static async Task<ResultProcess> RunProcess(string arguments, TimeSpan timeout)
         {
@@ -128,6 +130,7 @@ namespace AgentManager.BLL.Tools
             Thread.Sleep(timeout);
 
             string output = processResult.StandardOutput.ReadToEnd();
+            processResult.WaitForExit();
             return new ResultProcess(processResult.ExitCode, output);
         }
 
@@ -504,12 +507,14 @@ namespace AgentManager.BLL.Tools
         }
 
         /// <summary>
-        /// Always uses the SysWOW64 copy of sc.exe, whatever the process bitness.
+        /// Uses the sc.exe of the folder that the appSettings key scFolder names (relative to the
+        /// program's folder), else the SysWOW64 copy, whatever the process bitness.
         /// </summary>
         private static string GetSCFullPath()
         {
-            string dir = "C:\\Windows\\SysWOW64";
-            string scPath = $"{dir}\\sc.exe";
+            string dir = ConfigurationManager.AppSettings["scFolder"];
+            if (string.IsNullOrEmpty(dir)) dir = "C:\\Windows\\SysWOW64";
+            string scPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, dir, "sc.exe");
             return scPath;
         }
     }
