@@ -61,7 +61,7 @@ namespace AgentManager.BLL.Tools
                 {
                     // Runs only after a successful create. Its exit code is not checked, so a
                     // failed description step still reports success.
-                    await RunProcessAsync($"description {serviceName} \"{description}\"", TimeSpan.FromSeconds(0));
+                    await RunProcessAsync($"description {serviceName} \"{description}\"", TimeSpan.FromSeconds(3));
                 }
             }
             catch (Exception ex)
