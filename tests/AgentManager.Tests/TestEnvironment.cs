@@ -1,7 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Threading.Tasks;
 using AgentManager.BLL.EventAggregator;
 using Platform;
 using Xunit;
@@ -19,7 +19,7 @@ namespace AgentManager.Tests
     {
         protected static readonly string Temp = Path.Combine(Path.GetTempPath(), "AgentManager.Tests." + Process.GetCurrentProcess().Id);
         protected static readonly string BuildFolder = AppDomain.CurrentDomain.BaseDirectory;
-        private static readonly System.Collections.Generic.List<string> log = new System.Collections.Generic.List<string>();
+        private static readonly List<string> log = new List<string>();
 
         static TestEnvironment()
         {
@@ -28,6 +28,14 @@ namespace AgentManager.Tests
             EventAggregator.GetInstance().RegisterHandler<AddLogMessage>(m => { lock (log) log.Add(m.Message); });
         }
 
+        protected TestEnvironment()
+        {
+            lock (log) log.Clear();
+        }
+
+        /// <summary>
+        /// What the library reported through the EventAggregator during this test.
+        /// </summary>
         protected static string Log
         {
             get { lock (log) return string.Join("\n", log); }

@@ -1,0 +1,62 @@
+using System;
+using System.IO;
+using System.Net;
+using AgentManager.BLL.Models;
+using AgentManager.BLL.Services;
+using AgentManager.BLL.Tools;
+using Microsoft.Win32;
+using Xunit;
+
+namespace AgentManager.Tests
+{
+    /// <summary>
+    /// What the library reads off the machine: the installation, its settings files, the name and
+    /// address.
+    /// </summary>
+    public class MachineTests : TestEnvironment
+    {
+        [Fact]
+        public void InstallationIsFoundThroughTheRegistry()
+        {
+            string root = InstallAgent(NewFolder());
+            Assert.Equal(root, PackageLoader.LoadAgentFolderInstallation());
+
+            Registry.LocalMachine.DeleteSubKeyTree("SOFTWARE\\Velderen\\Products\\Dicom Agent");
+            Assert.Equal("", PackageLoader.LoadAgentFolderInstallation());
+        }
+
+        [Fact]
+        public void SettingsFilesAreReadBackAsWritten()
+        {
+            string root = InstallAgent(NewFolder());
+
+            Assert.True(ConfigurationInfoManager.UpdateNodeServiceFileUsernameAndPassword(root, "svc-user", ""));
+            ConfigurationInfoManager.UpdateNodeServiceFile(root, new NodeServiceFileModel { Port = 8181 });
+            ConfigurationInfoManager.UpdateNodeRemotingFile(root, new NodeRemotingFileModel { Port = 1990 });
+            ConfigurationInfoManager.UpdateNodeConfigurationFile(root, new NodeConfigurationFileModel { DirectoryWS = "http://d", NodeName = "n", DicomServer = "s", DicomEndPoint = "s:104" });
+            ConfigurationInfoManager.UpdateNodeConfigurationFile_OverrideOlderThan(root, true, 15);
+
+            string serviceFile = Path.Combine(root, ConfigurationInfoManager.SERVICE_CONFIG_FILE);
+            Assert.Contains("<IsPasswordEncrypted>false</IsPasswordEncrypted>", File.ReadAllText(serviceFile));
+            var service = ConfigurationInfoManager.GetNodeServiceFile(serviceFile);
+            Assert.Equal((8181, "svc-user", ""), (service.Port, service.AccountName, service.Password));
+            Assert.Equal(1990, ConfigurationInfoManager.GetNodeRemotingFile(root).Port);
+            var node = ConfigurationInfoManager.GetNodeConfigurationFile(root);
+            Assert.Equal(("http://d", "n", "s", "s:104", 15), (node.DirectoryWS, node.NodeName, node.DicomServer, node.DicomEndPoint, node.DeleteOldFilesAction_Override_OlderThan_InDays));
+
+            ConfigurationInfoManager.UpdateNodeConfigurationFile_OverrideOlderThan(root, false, 15);
+            Assert.Equal(int.MinValue, ConfigurationInfoManager.GetNodeConfigurationFile(root).DeleteOldFilesAction_Override_OlderThan_InDays);
+        }
+
+        [Fact]
+        public void MachineNameAndAddressAreFound()
+        {
+            string pcName = "", internalIp = "", serialNumber = "";
+            InfoMachine info = new AgentRegisterService().GetInfoMachine(ref pcName, ref internalIp, ref serialNumber);
+
+            Assert.Equal(Environment.MachineName, info.PcName);
+            Assert.True(IPAddress.TryParse(info.InternalIp, out _));
+            Assert.NotEqual("0.0.0.0", info.InternalIp);
+        }
+    }
+}
