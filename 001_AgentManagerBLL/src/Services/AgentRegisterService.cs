@@ -280,7 +280,7 @@ namespace AgentManager.BLL.Services
             GroupCollection groups = regex.Match(agentInstallationDirectoryInfo.Name).Groups;
 
             // The Windows service name is the folder name with its spaces removed. For example,
-            // "DATUM Agent02" becomes "GalteRex02", and registration must use the same name for
+            // "DATUM Agent02" becomes "DATUMAgent02", and registration must use the same name for
             // this lookup to find it.
             var servName = agentInstallationDirectoryInfo.Name.Replace(" ", "");
             var statusServ = WindowsServiceManager.CheckService(servName);
