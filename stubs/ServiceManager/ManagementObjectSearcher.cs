@@ -30,20 +30,9 @@ namespace System.Management
             using (var key = ServiceRegistry.Open(name))
             {
                 if (key != null)
-                    found.Add(new ManagementObject("StartMode", StartModeName((int)key.GetValue("Start", 3))));
+                    found.Add(new ManagementObject("StartMode", (int)key.GetValue("Start", 3) == 2 ? "Auto" : "Manual"));
             }
             return new ManagementObjectCollection(found);
-        }
-
-        private static string StartModeName(int start)
-        {
-            switch (start)
-            {
-                case 2: return "Auto";
-                case 3: return "Manual";
-                case 4: return "Disabled";
-                default: return start.ToString();
-            }
         }
     }
 
