@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Text.RegularExpressions;
 using AgentManager.BLL.Models;
 using AgentManager.BLL.Services;
 using AgentManager.BLL.Tools;
@@ -46,6 +47,27 @@ namespace AgentManager.Tests
 
             ConfigurationInfoManager.UpdateNodeConfigurationFile_OverrideOlderThan(root, false, 15);
             Assert.Equal(int.MinValue, ConfigurationInfoManager.GetNodeConfigurationFile(root).DeleteOldFilesAction_Override_OlderThan_InDays);
+        }
+
+        [Fact]
+        public void ServiceAccountPasswordIsStoredEncryptedAndReadBack()
+        {
+            string copy = new AgentRegisterService().NewAgentDuplicator(InstallAgent(NewFolder())).PathInstallation;
+            string serviceFile = Path.Combine(copy, ConfigurationInfoManager.SERVICE_CONFIG_FILE);
+
+            Assert.True(ConfigurationInfoManager.UpdateNodeServiceFileUsernameAndPassword(copy, "svc-dicom", "s3cret"));
+
+            string text = File.ReadAllText(serviceFile);
+            Assert.DoesNotContain("s3cret", text);
+            Assert.Contains("<IsPasswordEncrypted>true</IsPasswordEncrypted>", text);
+            string[] parts = Regex.Match(text, "<Password>(.*)</Password>").Groups[1].Value.Split(':');
+            Assert.Equal(3, parts.Length);
+            Assert.All(parts, part => Assert.NotEmpty(Convert.FromBase64String(part)));
+            Assert.Equal(("svc-dicom", "s3cret"), (ConfigurationInfoManager.GetNodeServiceFile(serviceFile).AccountName, ConfigurationInfoManager.GetNodeServiceFile(serviceFile).Password));
+
+            parts[2] = (parts[2][0] == 'A' ? "B" : "A") + parts[2].Substring(1);
+            var error = Assert.Throws<Exception>(() => PasswordManager.Decrypt(string.Join(":", parts)));
+            Assert.Equal("Unable to decrypt password", error.Message);
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using AgentManager.BLL.EventAggregator;
 using Serilog;
 using System;
+using System.Configuration;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
@@ -13,8 +14,8 @@ namespace AgentManager.BLL.Tools
     /// </summary>
     public static class PasswordManager
     {
-        static string key = "<BASE64_AES_KEY>";
-        static string macKey = "<BASE64_HMAC_KEY>";
+        static string key = ConfigurationManager.AppSettings["PasswordManagerKey"] ?? "<BASE64_AES_KEY>";
+        static string macKey = ConfigurationManager.AppSettings["PasswordManagerMacKey"] ?? "<BASE64_HMAC_KEY>";
 
         public static string Encrypt(string password)
         {
