@@ -63,7 +63,8 @@ namespace AgentManager.Tests
             string[] parts = Regex.Match(text, "<Password>(.*)</Password>").Groups[1].Value.Split(':');
             Assert.Equal(3, parts.Length);
             Assert.All(parts, part => Assert.NotEmpty(Convert.FromBase64String(part)));
-            Assert.Equal(("svc-dicom", "s3cret"), (ConfigurationInfoManager.GetNodeServiceFile(serviceFile).AccountName, ConfigurationInfoManager.GetNodeServiceFile(serviceFile).Password));
+            var service = ConfigurationInfoManager.GetNodeServiceFile(serviceFile);
+            Assert.Equal(("svc-dicom", "s3cret"), (service.AccountName, service.Password));
 
             parts[2] = (parts[2][0] == 'A' ? "B" : "A") + parts[2].Substring(1);
             var error = Assert.Throws<Exception>(() => PasswordManager.Decrypt(string.Join(":", parts)));
