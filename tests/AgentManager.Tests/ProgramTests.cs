@@ -22,7 +22,7 @@ namespace AgentManager.Tests
             InstallAgent(folder);
 
             int exitCode = RunProgram(folder, @"{ ""NodeLicense"": ""LIC-0001"", ""FolderIn"": ""FOLDER/in"", ""FolderOut1"": ""FOLDER/out1"",
-                ""FolderOut2"": ""FOLDER/out2"", ""ServiceStartupType"": ""Automatic"", ""AccountName"": """", ""Password"": """" }", out string output);
+                ""FolderOut2"": ""FOLDER/out2"", ""ServiceStartupType"": ""Automatic"", ""AccountName"": ""svc-dicom"", ""Password"": ""s3cret"" }", out string output);
 
             Assert.Equal(255, exitCode);
             Assert.Contains("DATUM Agent01\\Agent.exe", output);
