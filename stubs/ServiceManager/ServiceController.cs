@@ -19,7 +19,7 @@ namespace System.ServiceProcess
         Manual = 3
     }
 
-    public class ServiceController
+    public class ServiceController : IDisposable
     {
         private readonly string _name;
 
@@ -37,6 +37,13 @@ namespace System.ServiceProcess
         public void Pause() => Change("pause", ServiceControllerStatus.Paused, ServiceControllerStatus.Running);
 
         public void Continue() => Change("continue", ServiceControllerStatus.Running, ServiceControllerStatus.Paused);
+
+        /// <summary>
+        /// The stand-in holds no handle of the service, so there is nothing to release.
+        /// </summary>
+        public void Dispose()
+        {
+        }
 
         /// <summary>
         /// Status is read from the registry each time, so there is nothing to refresh.

@@ -48,6 +48,9 @@ namespace AgentManager.Tests
             service.GetClientFolders(copy2, out folderIn, out _, out _);
             Assert.Equal("", folderIn);
             Assert.Equal(7, ConfigurationInfoManager.GetNodeConfigurationFile(copy2).DeleteOldFilesAction_Override_OlderThan_InDays);
+
+            File.WriteAllText(Path.Combine(copy1, "Agent.exe.config"), "not a settings file");
+            Assert.False(await service.SaveInOutFolders(copy1, "in1", "std-in", "out1", "std-out1", "out2", "std-out2"));
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using AgentManager.BLL.Models;
 using AgentManager.BLL.Services;
@@ -47,6 +48,10 @@ namespace AgentManager.Tests
 
             ConfigurationInfoManager.UpdateNodeConfigurationFile_OverrideOlderThan(root, false, 15);
             Assert.Equal(int.MinValue, ConfigurationInfoManager.GetNodeConfigurationFile(root).DeleteOldFilesAction_Override_OlderThan_InDays);
+
+            string empty = NewFolder();
+            Assert.False(ConfigurationInfoManager.UpdateNodeConfigurationFile(empty, new NodeConfigurationFileModel()));
+            Assert.False(ConfigurationInfoManager.UpdateNodeServiceFile(empty, new NodeServiceFileModel()));
         }
 
         [Fact]
@@ -78,8 +83,9 @@ namespace AgentManager.Tests
             InfoMachine info = new AgentRegisterService().GetInfoMachine(ref pcName, ref internalIp, ref serialNumber);
 
             Assert.Equal(Environment.MachineName, info.PcName);
-            Assert.True(IPAddress.TryParse(info.InternalIp, out _));
+            Assert.True(IPAddress.TryParse(info.InternalIp, out IPAddress address));
             Assert.NotEqual("0.0.0.0", info.InternalIp);
+            Assert.Equal(AddressFamily.InterNetwork, address.AddressFamily);
         }
     }
 }

@@ -63,6 +63,11 @@ namespace AgentManager.Tests
             Assert.False((await service.SendCheckRegistrationRequestAsync(Guid.NewGuid().ToString())).Item1);
             await service.SendRefreshGroupForAgentAsync(nodeGuid, "5.1.0.0");
             Assert.Contains("Response Refresh Groups Request: ok", Log);
+
+            using (Answer("Directory_Rest/api/v3/agent/register", $"{{\"NodeGuid\": \"{Guid.Empty}\"}}"))
+                Assert.False((await service.SendRegistrationRequestAsync("LIC-0001", "01234567890", "pc", "5.1.0.0", "127.0.0.1", 1972)).Item1);
+            using (Answer($"Directory_Rest/api/v3/Agent/nodes/{nodeGuid}", $"{{\"NodeId\": \"{Guid.Empty}\"}}"))
+                Assert.False((await service.SendCheckRegistrationRequestAsync(nodeGuid)).Item1);
         }
 
         [Fact]

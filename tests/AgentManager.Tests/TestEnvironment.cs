@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Text;
+using System.Threading.Tasks;
 using AgentManager.BLL.EventAggregator;
 using Platform;
 using Xunit;
@@ -53,6 +56,28 @@ namespace AgentManager.Tests
         {
             Assert.Equal(0, Run("Agent.exe", $"install \"{folder}\"", out _));
             return Path.Combine(folder, "DATUM Agent");
+        }
+
+        /// <summary>
+        /// A server of the test's own on one path of the stand-in server's port: while it is open,
+        /// every request to that path gets the given JSON.
+        /// </summary>
+        protected static HttpListener Answer(string path, string json)
+        {
+            var listener = new HttpListener();
+            listener.Prefixes.Add($"http://localhost:5180/{path}/");
+            listener.Start();
+            Task.Run(async () =>
+            {
+                while (listener.IsListening)
+                {
+                    HttpListenerContext context = await listener.GetContextAsync();
+                    byte[] bytes = Encoding.UTF8.GetBytes(json);
+                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                    context.Response.Close();
+                }
+            });
+            return listener;
         }
 
         protected static int Run(string program, string arguments, out string output, string workingDirectory = null)

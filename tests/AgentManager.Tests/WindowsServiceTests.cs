@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using AgentManager.BLL.EventAggregator;
 using AgentManager.BLL.Services;
 using AgentManager.BLL.Tools;
+using AgentManager.BLL.ViewModels;
 using Xunit;
 
 namespace AgentManager.Tests
@@ -16,7 +17,8 @@ namespace AgentManager.Tests
             var service = new AgentRegisterService();
             string copy = Path.Combine(NewFolder(), "DATUM Agent01");
             int? statusIndex = null;
-            EventAggregator.GetInstance().RegisterHandler<ChangeStatusAgentMessage>(m => statusIndex = m.Index);
+            StatusAgent? status = null;
+            EventAggregator.GetInstance().RegisterHandler<ChangeStatusAgentMessage>(m => (statusIndex, status) = (m.Index, (StatusAgent)m.Status));
 
             Assert.Equal("windows service not registered", await service.GetTooltipForSingleAgent(copy));
             Assert.True(await service.RegisterService("DATUMAgent01", "NodeAgent", "Copy 01", Path.Combine(copy, "Agent.exe"), "Automatic", 1, "", ""));
@@ -26,7 +28,7 @@ namespace AgentManager.Tests
 
             await service.StartService("DATUMAgent01", 1);
             Assert.Equal(ServiceControllerStatus.Running, WindowsServiceManager.CheckService("DATUMAgent01"));
-            Assert.Equal(1, statusIndex);
+            Assert.Equal((1, StatusAgent.Running), (statusIndex, status));
             Assert.True(WindowsServiceManager.PauseService("DATUMAgent01"));
             Assert.Equal(ServiceControllerStatus.Paused, WindowsServiceManager.CheckService("DATUMAgent01"));
             Assert.True(WindowsServiceManager.ContinueService("DATUMAgent01"));
@@ -35,6 +37,8 @@ namespace AgentManager.Tests
 
             Assert.True(await WindowsServiceManager.UnRegisterService("DATUMAgent01"));
             Assert.Null(WindowsServiceManager.CheckService("DATUMAgent01"));
+            await service.StartService("DATUMAgent01", 1);
+            Assert.Equal(StatusAgent.NotCompleted, status);
             Assert.Equal("windows service not registered", await service.GetTooltipForSingleAgent(copy));
         }
     }

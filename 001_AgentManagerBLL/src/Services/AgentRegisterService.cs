@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Http.Headers;
 using System.Net.NetworkInformation;
+using System.ServiceProcess;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -67,8 +68,9 @@ namespace AgentManager.BLL.Services
         }
 
         /// <summary>
-        /// Returns false when any folder clashes with a sibling installation. The retention
-        /// settings are written in every case, including when the folders are rejected.
+        /// Returns false when any folder clashes with a sibling installation or a settings file is
+        /// not written. The retention settings are written in every case, including when the
+        /// folders are rejected.
         /// </summary>
         public async Task<bool> SaveInOutFolders(string pathInstallation, 
                                            string folderInClient,
@@ -110,7 +112,8 @@ namespace AgentManager.BLL.Services
 
             // This line runs outside the conflict branch, so backup keeping time is saved even
             // when result is false.
-            ConfigurationInfoManager.UpdateNodeConfigurationFile_OverrideOlderThan(pathInstallation, isEnabledBackupKeepingTime, backupKeepingTimeInDays);
+            if (!ConfigurationInfoManager.UpdateNodeConfigurationFile_OverrideOlderThan(pathInstallation, isEnabledBackupKeepingTime, backupKeepingTimeInDays))
+                result = false;
 
             return result;
         }
@@ -477,7 +480,7 @@ namespace AgentManager.BLL.Services
                 if (!string.IsNullOrEmpty(nodeName))
                 {
                     //chiamata al Control
-                    var checkResponse = await SendCheckRegistrationRequestAsync(NodeInfoRegistrationManager.LoadNodeInfoRegistration(pathInstallation).NodeName);
+                    var checkResponse = await SendCheckRegistrationRequestAsync(NodeInfoRegistrationManager.LoadNodeInfoRegistration(pathInstallation).NodeGuid);
                 }
                 
                 
@@ -496,11 +499,13 @@ namespace AgentManager.BLL.Services
             confModel.DicomEndPoint = ((object)response["DicomEndPoint"]).ToString();
             // The files are written in this order: node configuration, service port, guid and
             // name, then the license. A later failure leaves the earlier files updated.
-            ConfigurationInfoManager.UpdateNodeConfigurationFile(pathInstallation, confModel);
+            if (!ConfigurationInfoManager.UpdateNodeConfigurationFile(pathInstallation, confModel))
+                return new NodeRegistrationData() { IsSuccess = false };
 
             NodeServiceFileModel servModel = new NodeServiceFileModel();
             servModel.Port = (int)response["WebServerPort"];
-            ConfigurationInfoManager.UpdateNodeServiceFile(pathInstallation, servModel);
+            if (!ConfigurationInfoManager.UpdateNodeServiceFile(pathInstallation, servModel))
+                return new NodeRegistrationData() { IsSuccess = false };
 
             NodeInfoRegistrationManager.SaveNodeGuidName(pathInstallation, ((object) response["NodeGuid"]).ToString(), ((object) response["NodeName"]).ToString());
 
@@ -568,8 +573,11 @@ namespace AgentManager.BLL.Services
             {
                 result.ErrorMessage = ExceptionFormatter.LogException(ex, "Impossible get information from pc");
 
-                if (String.IsNullOrEmpty(pcName)) result.PcName = "pc-generic";
-                if (String.IsNullOrEmpty(internalIp)) result.InternalIp = "0.0.0.0";
+                // The fallbacks reach the caller's values too, which registration sends.
+                if (String.IsNullOrEmpty(pcName)) pcName = "pc-generic";
+                if (String.IsNullOrEmpty(internalIp)) internalIp = "0.0.0.0";
+                result.PcName = pcName;
+                result.InternalIp = internalIp;
             }
 
             return result;
@@ -700,11 +708,12 @@ namespace AgentManager.BLL.Services
                     else
                     {
                     JObject response = JObject.Parse(result.Item1);
-                    // A reply carrying the empty guid is logged as an error but still returned as
-                    // success, because isOkRequest stays true. Guid.Parse throws on a missing or
-                    // malformed NodeGuid, and the catch turns that into a failure.
+                    // A reply carrying the empty guid is logged as an error and returned as a
+                    // failure. Guid.Parse throws on a missing or malformed NodeGuid, and the catch
+                    // turns that into a failure too.
                     if (Guid.Parse((string)response["NodeGuid"]) == Guid.Empty)
                     {
+                        isOkRequest = false;
                         msg = $" Response Registration Request\nNodeGuid EMPTY!";
                         Serilog.Log.Error(msg);
                         AddMessaggeToLogView(msg, TypeMessage.Error);
@@ -758,10 +767,10 @@ namespace AgentManager.BLL.Services
                     else
                     {
                     JObject response = JObject.Parse(result.Item1);
-                    // As in registration, an empty NodeId only produces a log entry, and the
-                    // request still counts as ok.
+                    // As in registration, an empty NodeId is logged and the request counts as failed.
                     if (Guid.Parse((string)response["NodeId"]) == Guid.Empty)
                     {
+                        isOkRequest = false;
                         msg = $" Response Check Registration Request\nNodeId EMPTY!";
                         Serilog.Log.Error(msg);
 
@@ -809,8 +818,7 @@ namespace AgentManager.BLL.Services
             nodeLicense = nodeInfoRegistrationModel.NodeLicense;
             pIva = nodeInfoRegistrationModel.PartitaIva;
 
-            // This flag is true on every path, including when the folders are not configured
-            // properly.
+            // This flag turns false only when the folders are checked and not configured properly.
             isFolderConfigurateProperly = true;
 
 
@@ -828,6 +836,7 @@ namespace AgentManager.BLL.Services
                 {
                     infoRegistration = $"Folders not configured properly - Impossible start automatic registration";
                     isEnabledAutomaticRegistration = false;
+                    isFolderConfigurateProperly = false;
                 }
                
                 else
@@ -850,6 +859,7 @@ namespace AgentManager.BLL.Services
                     {
                         infoRegistration = $"Folders not configured properly - Impossible start automatic registration";
                         isEnabledAutomaticRegistration = false;
+                        isFolderConfigurateProperly = false;
                     }
                 }
 
@@ -941,9 +951,8 @@ namespace AgentManager.BLL.Services
 
         public string GetStatusService(string serviceName)
         {
-            // Throws NullReferenceException when the service does not exist, because CheckService
-            // returns null in that case.
-            return WindowsServiceManager.CheckService(serviceName).ToString();
+            // Null when the service does not exist, because CheckService returns null in that case.
+            return WindowsServiceManager.CheckService(serviceName)?.ToString();
         }
 
       
@@ -974,18 +983,18 @@ namespace AgentManager.BLL.Services
 
         public async Task StartService(string serviceName, int Index)
         {
-            // The running status is sent whatever state the service reaches, and the status read
-            // below is not used.
+            // The status sent is the state the service reaches: NotCompleted when there is no such
+            // service.
             WindowsServiceManager.StartService(serviceName, 4000);
 
-            string statusService = string.Empty;
+            ServiceControllerStatus? statusService = null;
             await Task.Run(
                 () =>
             {
-                statusService = WindowsServiceManager.CheckService(serviceName).ToString();
+                statusService = WindowsServiceManager.CheckService(serviceName);
             });
 
-            this.SendAgentStatus(StatusAgent.Running, Index);
+            this.SendAgentStatus(statusService == null ? StatusAgent.NotCompleted : statusService == ServiceControllerStatus.Running ? StatusAgent.Running : StatusAgent.Stopped, Index);
         }
 
         public void SendAgentStatus(StatusAgent status, int index)

@@ -9,8 +9,8 @@ namespace AgentManager.BLL.Tools
 {
     /// <summary>
     /// Reads and writes the three per-copy settings files in an installation folder. No method
-    /// rethrows: failures are only logged, so the Update methods leave callers unaware that nothing
-    /// was written.
+    /// rethrows: failures are only logged. The Update methods other than UpdateNodeRemotingFile
+    /// return false when nothing was written.
     /// </summary>
     public static class ConfigurationInfoManager
     {
@@ -31,8 +31,9 @@ namespace AgentManager.BLL.Tools
         /// Only the four named settings are touched; other settings and unknown names are left as
         /// they are.
         /// </summary>
-        public static void UpdateNodeConfigurationFile(string configPath, NodeConfigurationFileModel model)
+        public static bool UpdateNodeConfigurationFile(string configPath, NodeConfigurationFileModel model)
         {
+            var retValue = false;
             var applicationConfigFileName = Path.Combine(configPath, APPLICATION_CONFIG_FILE);
 
             Log.Information($"Update Node Configuration File \"{applicationConfigFileName}\"");
@@ -72,12 +73,15 @@ namespace AgentManager.BLL.Tools
                 xmlTextWriter.Flush();
                 xmlTextWriter.Close();
 
+                retValue = true;
             }
             catch (Exception ex)
             {
                 var errMsg = ExceptionFormatter.LogException(ex, $"Impossible Update Node Configuration File \"{applicationConfigFileName}\"");
                 Log.Error(errMsg);
             }
+
+            return retValue;
         }
 
         /// <summary>
@@ -165,8 +169,9 @@ namespace AgentManager.BLL.Tools
         /// Disabling the override empties the value instead of removing the key, so readers still
         /// find the key and get int.MinValue.
         /// </summary>
-        public static void UpdateNodeConfigurationFile_OverrideOlderThan(string configPath, bool isEnabledOverrideOlderThanInDays, int olderThanInDays)
+        public static bool UpdateNodeConfigurationFile_OverrideOlderThan(string configPath, bool isEnabledOverrideOlderThanInDays, int olderThanInDays)
         {
+            var retValue = false;
             var applicationConfigFileName = Path.Combine(configPath, APPLICATION_CONFIG_FILE);
 
             Log.Information($"Update Node Configuration File \"{applicationConfigFileName}\" (override OlderThan parameter)");
@@ -209,7 +214,7 @@ namespace AgentManager.BLL.Tools
                 xmlTextWriter.Flush();
                 xmlTextWriter.Close();
 
-
+                retValue = true;
 
             }
             catch (Exception ex)
@@ -218,6 +223,7 @@ namespace AgentManager.BLL.Tools
                 Log.Error(errMsg);
             }
 
+            return retValue;
         }
 
         #endregion
@@ -287,8 +293,9 @@ namespace AgentManager.BLL.Tools
         /// <summary>
         /// Only the web server port is changed; account settings in the same file are kept.
         /// </summary>
-        public static void UpdateNodeServiceFile(string configPath, NodeServiceFileModel model)
+        public static bool UpdateNodeServiceFile(string configPath, NodeServiceFileModel model)
         {
+            var retValue = false;
             var serviceConfigFile = Path.Combine(configPath, SERVICE_CONFIG_FILE);
 
             Log.Information($"Update Node Configuration Service File \"{serviceConfigFile}\"");
@@ -307,12 +314,15 @@ namespace AgentManager.BLL.Tools
                 xmlTextWriter.Flush();
                 xmlTextWriter.Close();
 
+                retValue = true;
             }
             catch (Exception ex)
             {
                 var errMsg = ExceptionFormatter.LogException(ex, $"Impossible Update Node Configuration Service File \"{serviceConfigFile}\"");
                 Log.Error(errMsg);
             }
+
+            return retValue;
         }
 
         /// <summary>

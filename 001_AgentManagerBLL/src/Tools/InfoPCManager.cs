@@ -58,6 +58,9 @@ namespace AgentManager.BLL.Tools
 
                     nii.IpAddress = ip.Address.ToString();
                     nii.IpAddressFamily = ip.Address.AddressFamily.ToString();
+                    // The adapter's first IPv4 address is kept: its other addresses do not replace it.
+                    if (ip.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
+                        break;
                 }
                 lst.Add(nii);
             }

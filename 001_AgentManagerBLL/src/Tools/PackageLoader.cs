@@ -63,9 +63,11 @@ namespace AgentManager.BLL.Tools
                                     result = fileInfo.DirectoryName;
                             }
                         }
+                        regProduct.Close();
                         break;
                     }
                 }
+                regHKLM.Close();
             }
 
             return result;

@@ -126,12 +126,14 @@ namespace AgentManager.BLL.Tools
             info.CreateNoWindow = true;
             info.RedirectStandardOutput = true;
 
-            Process processResult = Process.Start(info);
-            Thread.Sleep(timeout);
+            using (Process processResult = Process.Start(info))
+            {
+                Thread.Sleep(timeout);
 
-            string output = processResult.StandardOutput.ReadToEnd();
-            processResult.WaitForExit();
-            return new ResultProcess(processResult.ExitCode, output);
+                string output = processResult.StandardOutput.ReadToEnd();
+                processResult.WaitForExit();
+                return new ResultProcess(processResult.ExitCode, output);
+            }
         }
 
 
@@ -226,15 +228,17 @@ namespace AgentManager.BLL.Tools
         public static ServiceControllerStatus? CheckService(string serviceName)
         {
             ServiceControllerStatus? result = null;
-            var service = new ServiceController(serviceName);
-            try
+            using (var service = new ServiceController(serviceName))
             {
-                result = service.Status;
-            }
-            catch (Exception ex)
-            {
-                string msg = ExceptionFormatter.LogException(ex, $"Impossible CheckService \"{serviceName}\"");
-                Serilog.Log.Error(msg);
+                try
+                {
+                    result = service.Status;
+                }
+                catch (Exception ex)
+                {
+                    string msg = ExceptionFormatter.LogException(ex, $"Impossible CheckService \"{serviceName}\"");
+                    Serilog.Log.Error(msg);
+                }
             }
             return result;
         }
@@ -246,18 +250,20 @@ namespace AgentManager.BLL.Tools
         public static ServiceStartMode? CheckStartTypeService(string serviceName)
         {
             ServiceStartMode? result = null;
-            var service = new ServiceController(serviceName);
-            try
+            using (var service = new ServiceController(serviceName))
             {
-                string _startType = GetStartType(serviceName);
-                // Enum.Parse needs the ServiceStartMode member name, which is why GetStartType
-                // turns "Auto" into "Automatic".
-                result = (ServiceStartMode)Enum.Parse(typeof(ServiceStartMode), _startType);
-            }
-            catch (Exception ex)
-            {
-                string msg = ExceptionFormatter.LogException(ex, $"Impossible CheckStartTypeService \"{serviceName}\"");
-                Serilog.Log.Error(msg);
+                try
+                {
+                    string _startType = GetStartType(serviceName);
+                    // Enum.Parse needs the ServiceStartMode member name, which is why GetStartType
+                    // turns "Auto" into "Automatic".
+                    result = (ServiceStartMode)Enum.Parse(typeof(ServiceStartMode), _startType);
+                }
+                catch (Exception ex)
+                {
+                    string msg = ExceptionFormatter.LogException(ex, $"Impossible CheckStartTypeService \"{serviceName}\"");
+                    Serilog.Log.Error(msg);
+                }
             }
             return result;
         }
@@ -386,24 +392,26 @@ namespace AgentManager.BLL.Tools
         {
             var success = true;
 
-            var service = new ServiceController(serviceName);
-            try
+            using (var service = new ServiceController(serviceName))
             {
-                var timeout = TimeSpan.FromMilliseconds(timeoutMilliseconds);
+                try
+                {
+                    var timeout = TimeSpan.FromMilliseconds(timeoutMilliseconds);
 
-                service.Start();
-                service.WaitForStatus(ServiceControllerStatus.Running, timeout);
+                    service.Start();
+                    service.WaitForStatus(ServiceControllerStatus.Running, timeout);
 
-                string msg = $"Service started \"{serviceName}\"";
-                Serilog.Log.Information(msg);
-                EventAggregator.EventAggregator.GetInstance().SendMessage<AddLogMessage>(new AddLogMessage() { Type = TypeMessage.Information, Message = msg, Date = DateTime.Now });
-            }
-            catch (Exception ex)
-            {
-                string msg = ExceptionFormatter.LogException(ex, $"Impossible StartService \"{serviceName}\"");
-                Serilog.Log.Error(msg);
-                EventAggregator.EventAggregator.GetInstance().SendMessage<AddLogMessage>(new AddLogMessage() { Type = TypeMessage.Error, Message = msg, Date = DateTime.Now });
-                success = false;
+                    string msg = $"Service started \"{serviceName}\"";
+                    Serilog.Log.Information(msg);
+                    EventAggregator.EventAggregator.GetInstance().SendMessage<AddLogMessage>(new AddLogMessage() { Type = TypeMessage.Information, Message = msg, Date = DateTime.Now });
+                }
+                catch (Exception ex)
+                {
+                    string msg = ExceptionFormatter.LogException(ex, $"Impossible StartService \"{serviceName}\"");
+                    Serilog.Log.Error(msg);
+                    EventAggregator.EventAggregator.GetInstance().SendMessage<AddLogMessage>(new AddLogMessage() { Type = TypeMessage.Error, Message = msg, Date = DateTime.Now });
+                    success = false;
+                }
             }
             return success;
         }
@@ -416,24 +424,26 @@ namespace AgentManager.BLL.Tools
         {
             var success = true;
 
-            var service = new ServiceController(serviceName);
-            try
+            using (var service = new ServiceController(serviceName))
             {
-                var timeout = TimeSpan.FromMilliseconds(timeoutMilliseconds);
+                try
+                {
+                    var timeout = TimeSpan.FromMilliseconds(timeoutMilliseconds);
 
-                service.Stop();
-                service.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
+                    service.Stop();
+                    service.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
 
-                string msg = $"Service stopped \"{serviceName}\"";
-                Serilog.Log.Information(msg);
-                EventAggregator.EventAggregator.GetInstance().SendMessage<AddLogMessage>(new AddLogMessage() { Type = TypeMessage.Information, Message = msg, Date = DateTime.Now });
-            }
-            catch (Exception ex)
-            {
-                string msg = ExceptionFormatter.LogException(ex, $"Impossible StopService \"{serviceName}\"");
-                Serilog.Log.Error(msg);
-                EventAggregator.EventAggregator.GetInstance().SendMessage<AddLogMessage>(new AddLogMessage() { Type = TypeMessage.Error, Message = msg, Date = DateTime.Now });
-                success = false;
+                    string msg = $"Service stopped \"{serviceName}\"";
+                    Serilog.Log.Information(msg);
+                    EventAggregator.EventAggregator.GetInstance().SendMessage<AddLogMessage>(new AddLogMessage() { Type = TypeMessage.Information, Message = msg, Date = DateTime.Now });
+                }
+                catch (Exception ex)
+                {
+                    string msg = ExceptionFormatter.LogException(ex, $"Impossible StopService \"{serviceName}\"");
+                    Serilog.Log.Error(msg);
+                    EventAggregator.EventAggregator.GetInstance().SendMessage<AddLogMessage>(new AddLogMessage() { Type = TypeMessage.Error, Message = msg, Date = DateTime.Now });
+                    success = false;
+                }
             }
             return success;
         }
@@ -446,19 +456,21 @@ namespace AgentManager.BLL.Tools
         {
             var success = true;
 
-            var service = new ServiceController(serviceName);
-            try
+            using (var service = new ServiceController(serviceName))
             {
-                var timeout = TimeSpan.FromMilliseconds(timeoutMilliseconds);
+                try
+                {
+                    var timeout = TimeSpan.FromMilliseconds(timeoutMilliseconds);
 
-                service.Pause();
-                service.WaitForStatus(ServiceControllerStatus.Paused, timeout);
-            }
-            catch (Exception ex)
-            {
-                string msg = ExceptionFormatter.LogException(ex, $"Impossible PauseService \"{serviceName}\"");
-                Serilog.Log.Error(msg);
-                success = false;
+                    service.Pause();
+                    service.WaitForStatus(ServiceControllerStatus.Paused, timeout);
+                }
+                catch (Exception ex)
+                {
+                    string msg = ExceptionFormatter.LogException(ex, $"Impossible PauseService \"{serviceName}\"");
+                    Serilog.Log.Error(msg);
+                    success = false;
+                }
             }
             return success;
         }
@@ -467,19 +479,21 @@ namespace AgentManager.BLL.Tools
         {
             var success = true;
 
-            var service = new ServiceController(serviceName);
-            try
+            using (var service = new ServiceController(serviceName))
             {
-                var timeout = TimeSpan.FromMilliseconds(timeoutMilliseconds);
+                try
+                {
+                    var timeout = TimeSpan.FromMilliseconds(timeoutMilliseconds);
 
-                service.Continue();
-                service.WaitForStatus(ServiceControllerStatus.Running, timeout);
-            }
-            catch (Exception ex)
-            {
-                string msg = ExceptionFormatter.LogException(ex, $"Impossible ContinueService \"{serviceName}\"");
-                Serilog.Log.Error(msg);
-                success = false;
+                    service.Continue();
+                    service.WaitForStatus(ServiceControllerStatus.Running, timeout);
+                }
+                catch (Exception ex)
+                {
+                    string msg = ExceptionFormatter.LogException(ex, $"Impossible ContinueService \"{serviceName}\"");
+                    Serilog.Log.Error(msg);
+                    success = false;
+                }
             }
             return success;
         }
@@ -492,16 +506,18 @@ namespace AgentManager.BLL.Tools
         {
             var success = true;
 
-            var service = new ServiceController(serviceName);
-            try
+            using (var service = new ServiceController(serviceName))
             {
-                service.Refresh();
-            }
-            catch (Exception ex)
-            {
-                string msg = ExceptionFormatter.LogException(ex, $"Impossible RefreshService \"{serviceName}\"");
-                Serilog.Log.Error(msg);
-                success = false;
+                try
+                {
+                    service.Refresh();
+                }
+                catch (Exception ex)
+                {
+                    string msg = ExceptionFormatter.LogException(ex, $"Impossible RefreshService \"{serviceName}\"");
+                    Serilog.Log.Error(msg);
+                    success = false;
+                }
             }
             return success;
         }
