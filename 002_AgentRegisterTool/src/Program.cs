@@ -64,8 +64,8 @@ namespace AgentRegisterTool
                 // Every backslash is doubled before parsing so that Windows paths written with
                 // single backslashes in the settings file become valid JSON escapes. A file that
                 // already doubles them ends up with four, which JSON reads back as two backslashes
-                // per separator.
-                agentConfig = Newtonsoft.Json.JsonConvert.DeserializeObject<AgentConfig>(File.ReadAllText(paramFile).Replace("\\", "\\\\"));
+                // per separator. An empty file holds no settings, and is an error too.
+                agentConfig = Newtonsoft.Json.JsonConvert.DeserializeObject<AgentConfig>(File.ReadAllText(paramFile).Replace("\\", "\\\\")) ?? throw new InvalidDataException(paramFile);
             }
             catch
             {
@@ -186,8 +186,12 @@ namespace AgentRegisterTool
 
             // la procedura di nuovo node prevede di clonare la root
             AgentListViewModel rootAgent = agentsList.FirstOrDefault(a => a.IsRoot);
-            // rootAgent is null when no listed agent has IsRoot set, and reading PathInstallation
-            // then throws before the try block, so nothing is rolled back at that point.
+            // rootAgent is null when no listed agent has IsRoot set; nothing is cloned then.
+            if (rootAgent == null)
+            {
+                logger.Write(LogEventLevel.Error, $"Agent root non trovato in {agentFolderInstallation}.");
+                return false;
+            }
             AgentInfo agentCreated = agentRegisterService.NewAgentDuplicator(rootAgent.PathInstallation);
             try
             {
@@ -198,9 +202,9 @@ namespace AgentRegisterTool
                     {
                         RollbackAgentCreation(agentCreated.PathInstallation); // attenzione se ridondanza chiamata con questo
                     }
-                    catch
+                    catch (Exception ex)
                     {
-
+                        logger.Write(LogEventLevel.Error, ex, "Rollback installazione nodo non riuscito");
                     }
                     return false;
                 }
@@ -216,9 +220,9 @@ namespace AgentRegisterTool
                     {
                         RollbackAgentCreation(agentCreated.PathInstallation); // attenzione se ridondanza chiamata con questo
                     }
-                    catch
+                    catch (Exception ex)
                     {
-
+                        logger.Write(LogEventLevel.Error, ex, "Rollback installazione nodo non riuscito");
                     }
                     return false;
                 }
@@ -236,8 +240,9 @@ namespace AgentRegisterTool
                         {
                             RollbackAgentCreation(agentCreated.PathInstallation); // attenzione se ridondanza chiamata con questo
                         }
-                        catch
+                        catch (Exception ex)
                         {
+                            logger.Write(LogEventLevel.Error, ex, "Rollback installazione nodo non riuscito");
                         }
                         return false;
                     }
@@ -268,10 +273,20 @@ namespace AgentRegisterTool
                         agentCreated.Index,
                         agentConfig.AccountName,
                         agentConfig.Password);
-                    // Returning here leaves the cloned installation on disk and the node already
-                    // registered online, because no rollback runs on this path.
+                    // The cloned installation is rolled back; the node stays registered online, as
+                    // the library has no request that removes it.
                     if (!registerServiceResult)
+                    {
+                        try
+                        {
+                            RollbackAgentCreation(agentCreated.PathInstallation);
+                        }
+                        catch (Exception ex)
+                        {
+                            logger.Write(LogEventLevel.Error, ex, "Rollback installazione nodo non riuscito");
+                        }
                         return false;
+                    }
 
                     // Only the exact string "Automatic" starts the service right away. The
                     // comparison is case-sensitive, whereas CheckParams accepts any value that
@@ -288,9 +303,9 @@ namespace AgentRegisterTool
                     {
                         RollbackAgentCreation(agentCreated.PathInstallation); // attenzione se ridondanza chiamata con questo
                     }
-                    catch
+                    catch (Exception ex)
                     {
-
+                        logger.Write(LogEventLevel.Error, ex, "Rollback installazione nodo non riuscito");
                     }
                     return false;
                 }
@@ -300,11 +315,14 @@ namespace AgentRegisterTool
                 try
                 {
                     // Any exception after the clone deletes the cloned folder and is then
-                    // rethrown. Failures inside the rollback itself are swallowed so that they do
-                    // not hide the original exception.
+                    // rethrown. Failures inside the rollback itself are logged, not thrown, so that
+                    // they do not hide the original exception.
                     RollbackAgentCreation(agentCreated.PathInstallation);
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    logger.Write(LogEventLevel.Error, ex, "Rollback installazione nodo non riuscito");
+                }
 
                 throw;
             }
