@@ -1,19 +1,14 @@
-namespace AgentManager.BLL
+namespace AgentManager.BLL.EventAggregator
 {
-    using System;
-
-    namespace EventAggregator
+    /// <summary>
+    /// Carries the selected agent's header, install path and list position.
+    /// </summary>
+    public class ChangeSelectedAgentMessage
     {
-        /// <summary>
-        /// Carries the selected agent's header, install path and list position.
-        /// </summary>
-        public class ChangeSelectedAgentMessage
-        {
-            public string Header { get; set; }
+        public string Header { get; set; }
 
-            public string PathInstallation { get; set; }
+        public string PathInstallation { get; set; }
 
-            public int Index { get; set; }
-        }
+        public int Index { get; set; }
     }
 }
