@@ -18,7 +18,6 @@ using AgentManager.BLL.Tools;
 using AgentManager.BLL.ViewModels;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using ConstantManager = AgentManager.BLL;
 
 namespace AgentManager.BLL.Services
 {
@@ -169,17 +168,13 @@ namespace AgentManager.BLL.Services
 
             // Only sibling directories whose names start with "DATUM Agent" are compared, whatever
             // the current installation is called.
-            string m_searchPattern = String.Format("{0}{1}", "DATUM Agent", "*");
+            string searchPattern = String.Format("{0}{1}", "DATUM Agent", "*");
             // Parent is null for a drive root, and in that case this line throws a
             // NullReferenceException.
-            var subDirs = parentDirectoryInfo.GetDirectories(m_searchPattern);
-            Regex regex = new Regex("DATUM Agent([0-9]*)");
+            var subDirs = parentDirectoryInfo.GetDirectories(searchPattern);
             foreach (var subDir in subDirs)
             {
-              
-                // The regex groups are computed here but not used. The skip below compares folder
-                // names, so the installation being edited is excluded by its directory name.
-                GroupCollection groups = regex.Match(subDir.Name).Groups;
+                // The installation being edited is excluded by its directory name.
                 if (subDir.Name != pathInstallationName)
                 {
                     GetClientFolders(subDir.FullName, out var pathIn01, out var pathOut01, out var pathOut02);
@@ -238,8 +233,8 @@ namespace AgentManager.BLL.Services
 
             // The pattern is built from the root folder's own name. For example, a root named
             // "DATUM Agent" also matches "DATUM Agent01" and "DATUM Agent02".
-            string m_searchPattern = String.Format("{0}{1}", pathInstallationName, "*");
-            var subDirs = parentDirectoryInfo.GetDirectories(m_searchPattern);
+            string searchPattern = String.Format("{0}{1}", pathInstallationName, "*");
+            var subDirs = parentDirectoryInfo.GetDirectories(searchPattern);
             Regex regex = new Regex("DATUM Agent([0-9]*)");
             Random rand = new Random();
             foreach (var subDir in subDirs)
@@ -254,7 +249,7 @@ namespace AgentManager.BLL.Services
                 {
                     Header = subDir.Name,
                     PathInstallation = subDir.FullName,
-                    IsRoot = (subDir.FullName == agentFolderInstallation) ? true : false,
+                    IsRoot = subDir.FullName == agentFolderInstallation,
                     Status = (StatusAgent)rand.Next(0, 3),
                     Index = (!String.IsNullOrEmpty(groups[1].Value)) ? int.Parse(groups[1].Value) : 0,
                     Version = version,
@@ -279,8 +274,6 @@ namespace AgentManager.BLL.Services
 
             DirectoryInfo agentInstallationDirectoryInfo =
                 new DirectoryInfo(agentFolderInstallation); // DATUM Agent00/01/02/03
-            Regex regex = new Regex("DATUM Agent([0-9]*)");
-            GroupCollection groups = regex.Match(agentInstallationDirectoryInfo.Name).Groups;
 
             // The Windows service name is the folder name with its spaces removed. For example,
             // "DATUM Agent02" becomes "DATUMAgent02", and registration must use the same name for
@@ -309,7 +302,7 @@ namespace AgentManager.BLL.Services
         public string GetAgentVersion(string pathInstallation)
         {
             FileVersionInfo fileVersionInfo =
-                FileVersionInfo.GetVersionInfo($@"{Path.Combine(pathInstallation, "Agent.exe")}");
+                FileVersionInfo.GetVersionInfo(Path.Combine(pathInstallation, "Agent.exe"));
             return fileVersionInfo.FileVersion;
         }
 
@@ -321,25 +314,25 @@ namespace AgentManager.BLL.Services
         /// </summary>
         public async Task<(bool, string)> SendGetAccessTokenAsync()
         {
-            (string, HttpStatusCode) result = new ValueTuple<string, HttpStatusCode>();
+            (string, HttpStatusCode) result = default;
 
             bool isOkRequest = true;
             try
             {
                 TokenRequestModel request = new TokenRequestModel()
                 {
-                    Username = ConstantManager._environments.ServerToken_Username,
-                    Password = ConstantManager._environments.ServerToken_Password,
-                    ClientSecret = ConstantManager._environments.ServerToken_ClientSecret,
-                    ClientName = ConstantManager._environments.ServerToken_ClientName,
-                    ApiName = ConstantManager._environments.ServerToken_ApiName
+                    Username = _environments.ServerToken_Username,
+                    Password = _environments.ServerToken_Password,
+                    ClientSecret = _environments.ServerToken_ClientSecret,
+                    ClientName = _environments.ServerToken_ClientName,
+                    ApiName = _environments.ServerToken_ApiName
                 };
 
                 string parametri = JsonConvert.SerializeObject(request);
                 StringContent content =
                     new StringContent(parametri, System.Text.Encoding.UTF8, "application/json");
 
-                string completeServerUriPath = ConstantManager._environments.ServerToken_UriPath;
+                string completeServerUriPath = _environments.ServerToken_UriPath;
 
                 Uri uri = new Uri(completeServerUriPath);
 
@@ -378,7 +371,7 @@ namespace AgentManager.BLL.Services
                 result.Item1 = string.Empty;
             }
 
-            return new ValueTuple<bool, string>(isOkRequest, result.Item1);
+            return (isOkRequest, result.Item1);
         }
 
         /// <summary>
@@ -480,7 +473,7 @@ namespace AgentManager.BLL.Services
                 if (!string.IsNullOrEmpty(nodeName))
                 {
                     //chiamata al Control
-                    var checkResponse = await SendCheckRegistrationRequestAsync(NodeInfoRegistrationManager.LoadNodeInfoRegistration(pathInstallation).NodeGuid);
+                    await SendCheckRegistrationRequestAsync(NodeInfoRegistrationManager.LoadNodeInfoRegistration(pathInstallation).NodeGuid);
                 }
                 
                 
@@ -493,10 +486,10 @@ namespace AgentManager.BLL.Services
             JObject response = JObject.Parse(registrationResponse.Item2);
 
             NodeConfigurationFileModel confModel = new NodeConfigurationFileModel();
-            confModel.DirectoryWS = ((object)response["DirectoryWS"]).ToString();
-            confModel.NodeName = ((object)response["NodeName"]).ToString();
-            confModel.DicomServer = ((object)response["DicomServer"]).ToString();
-            confModel.DicomEndPoint = ((object)response["DicomEndPoint"]).ToString();
+            confModel.DirectoryWS = response["DirectoryWS"].ToString();
+            confModel.NodeName = response["NodeName"].ToString();
+            confModel.DicomServer = response["DicomServer"].ToString();
+            confModel.DicomEndPoint = response["DicomEndPoint"].ToString();
             // The files are written in this order: node configuration, service port, guid and
             // name, then the license. A later failure leaves the earlier files updated.
             if (!ConfigurationInfoManager.UpdateNodeConfigurationFile(pathInstallation, confModel))
@@ -507,23 +500,23 @@ namespace AgentManager.BLL.Services
             if (!ConfigurationInfoManager.UpdateNodeServiceFile(pathInstallation, servModel))
                 return new NodeRegistrationData() { IsSuccess = false };
 
-            NodeInfoRegistrationManager.SaveNodeGuidName(pathInstallation, ((object) response["NodeGuid"]).ToString(), ((object) response["NodeName"]).ToString());
+            NodeInfoRegistrationManager.SaveNodeGuidName(pathInstallation, response["NodeGuid"].ToString(), response["NodeName"].ToString());
 
             NodeInfoRegistrationManager.SaveNodeLicense(pathInstallation, nodeLicense);
 
             string nodeGuid; 
             string pIva; 
             bool isEnabledAutomaticRegistration;
-            bool isFolderConigurateProperly;
+            bool isFolderConfigurateProperly;
             string infoRegistration;
             // The info is read back from disk after saving, so the returned guid and registration
             // text come from the saved files. The nodeLicense parameter is overwritten with the
             // stored value.
-            GetInfoRegistration(pathInstallation, out nodeGuid, out nodeLicense, out pIva, out isEnabledAutomaticRegistration, out isFolderConigurateProperly, out infoRegistration);
+            GetInfoRegistration(pathInstallation, out nodeGuid, out nodeLicense, out pIva, out isEnabledAutomaticRegistration, out isFolderConfigurateProperly, out infoRegistration);
             return new NodeRegistrationData()
             {
-                DirectoryAddress =  ((object) response["DirectoryWS"]).ToString(),
-                NodeName = ((object)response["NodeName"]).ToString(),
+                DirectoryAddress =  response["DirectoryWS"].ToString(),
+                NodeName = response["NodeName"].ToString(),
                 CommunicationPort = communicationPort,
                 WebServerPort = (int) response["WebServerPort"],
                 IsSuccess = true,
@@ -592,7 +585,7 @@ namespace AgentManager.BLL.Services
         /// <returns>true=>nodelicense already registered false=>nodelicense valid</returns>
         public async Task<(bool, string)> SendCheckNodeLicenseRequestAsync(string token, string nodeLicense)
         {
-            (string, HttpStatusCode) result = new ValueTuple<string, HttpStatusCode>();
+            (string, HttpStatusCode) result = default;
 
             bool isOkRequest = true;
             try
@@ -601,7 +594,7 @@ namespace AgentManager.BLL.Services
                 // The license is appended to the query string without escaping, so characters such
                 // as & or # change the request.
                 string completeServerUriPath =
-                    ConstantManager._environments.ServerOpenBussinesUriPath + "/api/Administrative/NodeLicense/Status?licenseCode=" + nodeLicense;
+                    _environments.ServerOpenBussinesUriPath + "/api/Administrative/NodeLicense/Status?licenseCode=" + nodeLicense;
 
                 Uri uri = new Uri(completeServerUriPath);
 
@@ -628,7 +621,7 @@ namespace AgentManager.BLL.Services
                 result.Item1 = string.Empty;
             }
 
-            return new ValueTuple<bool, string>(isOkRequest, result.Item1);
+            return (isOkRequest, result.Item1);
         }
 
         public async Task<(string, HttpStatusCode)> GetURIAsync(Uri uri, string token = null)
@@ -673,7 +666,7 @@ namespace AgentManager.BLL.Services
             string internalIp, 
             int communicationPort)
         {
-            (string, HttpStatusCode) result = new ValueTuple<string, HttpStatusCode>();
+            (string, HttpStatusCode) result = default;
 
             bool isOkRequest = true;
             try
@@ -692,7 +685,7 @@ namespace AgentManager.BLL.Services
                     new StringContent(jsonBody.ToString(), System.Text.Encoding.UTF8, "application/json");
              
                 string completeServerUriPath =
-                    $"{ConstantManager._environments.ServerDirectoryRestUriPath}/agent/register";
+                    $"{_environments.ServerDirectoryRestUriPath}/agent/register";
 
                 Uri uri = new Uri(completeServerUriPath);
 
@@ -736,20 +729,20 @@ namespace AgentManager.BLL.Services
                 result.Item1 = string.Empty;
             }
 
-            return new ValueTuple<bool, string>(isOkRequest, result.Item1);
+            return (isOkRequest, result.Item1);
         }
 
 
 
         public async Task<(bool, string)> SendCheckRegistrationRequestAsync(string nodeGuid)
         {
-            (string, HttpStatusCode) result = new ValueTuple<string, HttpStatusCode>();
+            (string, HttpStatusCode) result = default;
 
             bool isOkRequest = true;
             try
             {
                 string completeServerUriPath =
-                    $"{ConstantManager._environments.ServerDirectoryRestUriPath}/Agent/nodes/{nodeGuid}";
+                    $"{_environments.ServerDirectoryRestUriPath}/Agent/nodes/{nodeGuid}";
 
                 Uri uri = new Uri(completeServerUriPath);
                
@@ -793,13 +786,13 @@ namespace AgentManager.BLL.Services
                 result.Item1 = string.Empty;
             }
 
-            return new ValueTuple<bool, string>(isOkRequest, result.Item1);
+            return (isOkRequest, result.Item1);
         }
         #endregion
 
         public string GetServiceExecutablePath(string pathInstallation)
         {
-            return $"{pathInstallation}\\{"Agent.exe"}";
+            return $"{pathInstallation}\\Agent.exe";
         }
 
         public void GetInfoRegistration(string pathInstallation, 
@@ -903,7 +896,7 @@ namespace AgentManager.BLL.Services
         private bool IsCorrectedNodeLicenseFormat(ref string nodeLicense)
         {
             char tab = (char)09; //ASCII table Tab
-            char DC2 =(char)0x10; // ASCII table DLE
+            char DLE = (char)0x10; // ASCII table DLE
             char DC3 = (char)0x13; //ASCII table DC3
             char space = (char) 0x20; //ASCII table space
 
@@ -911,7 +904,7 @@ namespace AgentManager.BLL.Services
             nodeLicense = nodeLicense.TrimEnd(new char[] { ' ' });
 
             return (!nodeLicense.Contains(tab) &&
-                   !nodeLicense.Contains(DC2) &&
+                   !nodeLicense.Contains(DLE) &&
                    !nodeLicense.Contains(DC3) &&
                    !nodeLicense.Contains(space));
         }
@@ -942,7 +935,7 @@ namespace AgentManager.BLL.Services
                 await WindowsServiceManager.UpdateStartType(serviceName, selectedStartTypeService);
                 // The status read here is not used. The only visible effect is the info message
                 // sent to the view at the given index.
-                var StatusService = this.GetStatusService(serviceName);
+                this.GetStatusService(serviceName);
                 SendAgentInfo(serviceDisplayName + "\n" + serviceDescription, index);
             }
 
@@ -981,7 +974,7 @@ namespace AgentManager.BLL.Services
             await SendRefreshGroupForAgentAsync(nodeGuid, agentVersion);
         }
 
-        public async Task StartService(string serviceName, int Index)
+        public async Task StartService(string serviceName, int index)
         {
             // The status sent is the state the service reaches: NotCompleted when there is no such
             // service.
@@ -994,7 +987,7 @@ namespace AgentManager.BLL.Services
                 statusService = WindowsServiceManager.CheckService(serviceName);
             });
 
-            this.SendAgentStatus(statusService == null ? StatusAgent.NotCompleted : statusService == ServiceControllerStatus.Running ? StatusAgent.Running : StatusAgent.Stopped, Index);
+            this.SendAgentStatus(statusService == null ? StatusAgent.NotCompleted : statusService == ServiceControllerStatus.Running ? StatusAgent.Running : StatusAgent.Stopped, index);
         }
 
         public void SendAgentStatus(StatusAgent status, int index)
@@ -1020,7 +1013,7 @@ namespace AgentManager.BLL.Services
                     new StringContent(jsonBody.ToString(), System.Text.Encoding.UTF8, "application/json");
 
                 string completeServerUriPath =
-                    $"{ConstantManager._environments.ServerDirectoryRestUriPath}/agent/refreshGroups";
+                    $"{_environments.ServerDirectoryRestUriPath}/agent/refreshGroups";
 
                 Uri uri = new Uri(completeServerUriPath);
 
