@@ -31,7 +31,7 @@ namespace AgentManager.BLL.Tools
 
             msg = $"RegisterService \"{serviceName}\"";
             Serilog.Log.Information(msg);
-            EventAggregator.EventAggregator.GetInstance().SendMessage<AddLogMessage>(new AddLogMessage() { Type = TypeMessage.Information, Message = msg, Date = DateTime.Now });
+            EventAggregator.EventAggregator.GetInstance().SendMessage(new AddLogMessage() { Type = TypeMessage.Information, Message = msg, Date = DateTime.Now });
 
             try
             {
@@ -44,17 +44,17 @@ namespace AgentManager.BLL.Tools
                     arguments = $"create {serviceName} binPath= \"{executablePath}\" DisplayName= \"{displayName}\" obj= \"{accountName}\" password= \"{password}\"";
 
                 // A timeout makes RunProcessAsync return -1, which counts here as a failure.
-                long exitCode = await RunProcessAsync(arguments, TimeSpan.FromSeconds(3));
+                int exitCode = await RunProcessAsync(arguments, TimeSpan.FromSeconds(3));
                 if (exitCode != 0)
                 {
-                    msg = ExceptionFormatter.LogSystemError((int)exitCode, $"Impossible RegisterService \"{serviceName}\"");
+                    msg = ExceptionFormatter.LogSystemError(exitCode, $"Impossible RegisterService \"{serviceName}\"");
                     Log.Error(msg);
                     // Exit code 1057 is the Win32 invalid-service-account error, so the account
                     // name is logged to help diagnose it.
                     if (exitCode == 1057)
                         Log.Information("User: " + accountName);
 
-                    EventAggregator.EventAggregator.GetInstance().SendMessage<AddLogMessage>(new AddLogMessage() { Type = TypeMessage.Error, Message = msg, Date = DateTime.Now });
+                    EventAggregator.EventAggregator.GetInstance().SendMessage(new AddLogMessage() { Type = TypeMessage.Error, Message = msg, Date = DateTime.Now });
                     success = false;
                 }
                 else
@@ -68,7 +68,7 @@ namespace AgentManager.BLL.Tools
             {
                 msg = ExceptionFormatter.LogException(ex, $"Impossible RegisterService \"{serviceName}\"");
                 Serilog.Log.Error(msg);
-                EventAggregator.EventAggregator.GetInstance().SendMessage<AddLogMessage>(new AddLogMessage() { Type = TypeMessage.Error, Message = msg, Date = DateTime.Now });
+                EventAggregator.EventAggregator.GetInstance().SendMessage(new AddLogMessage() { Type = TypeMessage.Error, Message = msg, Date = DateTime.Now });
                 success = false;
             }
 
@@ -85,18 +85,18 @@ namespace AgentManager.BLL.Tools
 
             msg = $"UnRegisterService \"{serviceName}\"";
             Serilog.Log.Information(msg);
-            EventAggregator.EventAggregator.GetInstance().SendMessage<AddLogMessage>(new AddLogMessage() { Type = TypeMessage.Information, Message = msg, Date = DateTime.Now });
+            EventAggregator.EventAggregator.GetInstance().SendMessage(new AddLogMessage() { Type = TypeMessage.Information, Message = msg, Date = DateTime.Now });
 
             try
             {
                 await Task.Delay(10000);
 
-                long exitCode = await RunProcessAsync($"delete {serviceName}", TimeSpan.FromSeconds(3));
+                int exitCode = await RunProcessAsync($"delete {serviceName}", TimeSpan.FromSeconds(3));
                 if (exitCode != 0)
                 {
-                    msg = ExceptionFormatter.LogSystemError((int)exitCode, $"Impossible UnRegisterService \"{serviceName}\"");
+                    msg = ExceptionFormatter.LogSystemError(exitCode, $"Impossible UnRegisterService \"{serviceName}\"");
                     Serilog.Log.Error(msg);
-                    EventAggregator.EventAggregator.GetInstance().SendMessage<AddLogMessage>(new AddLogMessage() { Type = TypeMessage.Error, Message = msg, Date = DateTime.Now });
+                    EventAggregator.EventAggregator.GetInstance().SendMessage(new AddLogMessage() { Type = TypeMessage.Error, Message = msg, Date = DateTime.Now });
                     success = false;
                 }
             }
@@ -104,7 +104,7 @@ namespace AgentManager.BLL.Tools
             {
                 msg = ExceptionFormatter.LogException(ex, $"Impossible UnRegisterService \"{serviceName}\"");
                 Serilog.Log.Error(msg);
-                EventAggregator.EventAggregator.GetInstance().SendMessage<AddLogMessage>(new AddLogMessage() { Type = TypeMessage.Error, Message = msg, Date = DateTime.Now });
+                EventAggregator.EventAggregator.GetInstance().SendMessage(new AddLogMessage() { Type = TypeMessage.Error, Message = msg, Date = DateTime.Now });
                 success = false;
             }
 
@@ -178,18 +178,18 @@ namespace AgentManager.BLL.Tools
 
             msg = $"UpdateStartType \"{serviceName}\"";
             Serilog.Log.Information(msg);
-            EventAggregator.EventAggregator.GetInstance().SendMessage<AddLogMessage>(new AddLogMessage() { Type = TypeMessage.Information, Message = msg, Date = DateTime.Now });
+            EventAggregator.EventAggregator.GetInstance().SendMessage(new AddLogMessage() { Type = TypeMessage.Information, Message = msg, Date = DateTime.Now });
 
             try
             {
-                long exitCode = await RunProcessAsync($"config {serviceName} start= {ConvertStartTypeServiceString(startType)}", TimeSpan.FromSeconds(3));
+                int exitCode = await RunProcessAsync($"config {serviceName} start= {ConvertStartTypeServiceString(startType)}", TimeSpan.FromSeconds(3));
                 // Exit code 1060 means the service does not exist. It is not reported as an error,
                 // and the method still returns true.
                 if (exitCode != 0 && exitCode != 1060)
                 {
-                    msg = ExceptionFormatter.LogSystemError((int)exitCode, $"Impossible UpdateStartType \"{serviceName}\"");
+                    msg = ExceptionFormatter.LogSystemError(exitCode, $"Impossible UpdateStartType \"{serviceName}\"");
                     Serilog.Log.Error(msg);
-                    EventAggregator.EventAggregator.GetInstance().SendMessage<AddLogMessage>(new AddLogMessage() { Type = TypeMessage.Error, Message = msg, Date = DateTime.Now });
+                    EventAggregator.EventAggregator.GetInstance().SendMessage(new AddLogMessage() { Type = TypeMessage.Error, Message = msg, Date = DateTime.Now });
                     success = false;
                 }
             }
@@ -197,7 +197,7 @@ namespace AgentManager.BLL.Tools
             {
                 msg = ExceptionFormatter.LogException(ex, $"Impossible UpdateStartType \"{serviceName}\"");
                 Serilog.Log.Error(msg);
-                EventAggregator.EventAggregator.GetInstance().SendMessage<AddLogMessage>(new AddLogMessage() { Type = TypeMessage.Error, Message = msg, Date = DateTime.Now });
+                EventAggregator.EventAggregator.GetInstance().SendMessage(new AddLogMessage() { Type = TypeMessage.Error, Message = msg, Date = DateTime.Now });
                 success = false;
             }
 
@@ -250,20 +250,17 @@ namespace AgentManager.BLL.Tools
         public static ServiceStartMode? CheckStartTypeService(string serviceName)
         {
             ServiceStartMode? result = null;
-            using (var service = new ServiceController(serviceName))
+            try
             {
-                try
-                {
-                    string _startType = GetStartType(serviceName);
-                    // Enum.Parse needs the ServiceStartMode member name, which is why GetStartType
-                    // turns "Auto" into "Automatic".
-                    result = (ServiceStartMode)Enum.Parse(typeof(ServiceStartMode), _startType);
-                }
-                catch (Exception ex)
-                {
-                    string msg = ExceptionFormatter.LogException(ex, $"Impossible CheckStartTypeService \"{serviceName}\"");
-                    Serilog.Log.Error(msg);
-                }
+                string _startType = GetStartType(serviceName);
+                // Enum.Parse needs the ServiceStartMode member name, which is why GetStartType
+                // turns "Auto" into "Automatic".
+                result = (ServiceStartMode)Enum.Parse(typeof(ServiceStartMode), _startType);
+            }
+            catch (Exception ex)
+            {
+                string msg = ExceptionFormatter.LogException(ex, $"Impossible CheckStartTypeService \"{serviceName}\"");
+                Serilog.Log.Error(msg);
             }
             return result;
         }
@@ -283,11 +280,11 @@ namespace AgentManager.BLL.Tools
             try
             {
                 ResultProcess processResult = await RunProcess($"getdisplayname {serviceName}", TimeSpan.FromSeconds(0));
-                if (processResult.exitCode != 0 && processResult.exitCode != 1060)
+                if (processResult.ExitCode != 0 && processResult.ExitCode != 1060)
                 {
-                    msg = ExceptionFormatter.LogSystemError((int)processResult.exitCode, $"Impossible GetDisplayName \"{serviceName}\"");
+                    msg = ExceptionFormatter.LogSystemError(processResult.ExitCode, $"Impossible GetDisplayName \"{serviceName}\"");
                     Serilog.Log.Error(msg);
-                    EventAggregator.EventAggregator.GetInstance().SendMessage<AddLogMessage>(new AddLogMessage() { Type = TypeMessage.Error, Message = msg, Date = DateTime.Now });
+                    EventAggregator.EventAggregator.GetInstance().SendMessage(new AddLogMessage() { Type = TypeMessage.Error, Message = msg, Date = DateTime.Now });
                 }
                 else
                 {
@@ -302,7 +299,7 @@ namespace AgentManager.BLL.Tools
             {
                 msg = ExceptionFormatter.LogException(ex, $"Impossible GetDisplayName \"{serviceName}\"");
                 Serilog.Log.Error(msg);
-                EventAggregator.EventAggregator.GetInstance().SendMessage<AddLogMessage>(new AddLogMessage() { Type = TypeMessage.Error, Message = msg, Date = DateTime.Now });
+                EventAggregator.EventAggregator.GetInstance().SendMessage(new AddLogMessage() { Type = TypeMessage.Error, Message = msg, Date = DateTime.Now });
                 result = string.Empty;
             }
 
@@ -322,11 +319,11 @@ namespace AgentManager.BLL.Tools
                 // The one-second sleep happens before the output is read. RunProcess does not
                 // cancel on timeout.
                 ResultProcess processResult = await RunProcess($"qdescription {serviceName}", TimeSpan.FromSeconds(1));
-                if (processResult.exitCode != 0 && processResult.exitCode != 1060)
+                if (processResult.ExitCode != 0 && processResult.ExitCode != 1060)
                 {
-                    msg = ExceptionFormatter.LogSystemError((int)processResult.exitCode, $"Impossible GetDescription \"{serviceName}\"");
+                    msg = ExceptionFormatter.LogSystemError(processResult.ExitCode, $"Impossible GetDescription \"{serviceName}\"");
                     Serilog.Log.Error(msg);
-                    EventAggregator.EventAggregator.GetInstance().SendMessage<AddLogMessage>(new AddLogMessage() { Type = TypeMessage.Error, Message = msg, Date = DateTime.Now });
+                    EventAggregator.EventAggregator.GetInstance().SendMessage(new AddLogMessage() { Type = TypeMessage.Error, Message = msg, Date = DateTime.Now });
                 }
                 else
                 {
@@ -341,7 +338,7 @@ namespace AgentManager.BLL.Tools
             {
                 msg = ExceptionFormatter.LogException(ex, $"Impossible GetDescription \"{serviceName}\"");
                 Serilog.Log.Error(msg);
-                EventAggregator.EventAggregator.GetInstance().SendMessage<AddLogMessage>(new AddLogMessage() { Type = TypeMessage.Error, Message = msg, Date = DateTime.Now });
+                EventAggregator.EventAggregator.GetInstance().SendMessage(new AddLogMessage() { Type = TypeMessage.Error, Message = msg, Date = DateTime.Now });
                 result = string.Empty;
             }
 
@@ -356,25 +353,18 @@ namespace AgentManager.BLL.Tools
         {
             string result = string.Empty;
 
-            try
+            // Escapes the name for a WQL string literal. Backslashes are doubled first so the
+            // backslash added before a quote is not doubled again, for example O'Brien becomes
+            // O\'Brien.
+            string safeName = (serviceName ?? string.Empty).Replace("\\", "\\\\").Replace("'", "\\'");
+            string qry = $"SELECT StartMode FROM Win32_Service WHERE Name = '{safeName}'";
+            var searcher = new ManagementObjectSearcher(qry);
+            var coll = searcher.Get();
+            // Name is unique among services, so at most one row is expected. If there were
+            // several, the last one would win.
+            foreach (ManagementObject service in coll)
             {
-                // Escapes the name for a WQL string literal. Backslashes are doubled first so the
-                // backslash added before a quote is not doubled again, for example O'Brien becomes
-                // O\'Brien.
-                string safeName = (serviceName ?? string.Empty).Replace("\\", "\\\\").Replace("'", "\\'");
-                string qry = $"SELECT StartMode FROM Win32_Service WHERE Name = '{safeName}'";
-                var searcher = new ManagementObjectSearcher(qry);
-                var coll = searcher.Get();
-                // Name is unique among services, so at most one row is expected. If there were
-                // several, the last one would win.
-                foreach (ManagementObject service in coll)
-                {
-                    result = service["StartMode"].ToString();
-                }
-            }
-            catch
-            {
-                throw;
+                result = service["StartMode"].ToString();
             }
 
             if (result == "Auto")
@@ -403,13 +393,13 @@ namespace AgentManager.BLL.Tools
 
                     string msg = $"Service started \"{serviceName}\"";
                     Serilog.Log.Information(msg);
-                    EventAggregator.EventAggregator.GetInstance().SendMessage<AddLogMessage>(new AddLogMessage() { Type = TypeMessage.Information, Message = msg, Date = DateTime.Now });
+                    EventAggregator.EventAggregator.GetInstance().SendMessage(new AddLogMessage() { Type = TypeMessage.Information, Message = msg, Date = DateTime.Now });
                 }
                 catch (Exception ex)
                 {
                     string msg = ExceptionFormatter.LogException(ex, $"Impossible StartService \"{serviceName}\"");
                     Serilog.Log.Error(msg);
-                    EventAggregator.EventAggregator.GetInstance().SendMessage<AddLogMessage>(new AddLogMessage() { Type = TypeMessage.Error, Message = msg, Date = DateTime.Now });
+                    EventAggregator.EventAggregator.GetInstance().SendMessage(new AddLogMessage() { Type = TypeMessage.Error, Message = msg, Date = DateTime.Now });
                     success = false;
                 }
             }
@@ -435,13 +425,13 @@ namespace AgentManager.BLL.Tools
 
                     string msg = $"Service stopped \"{serviceName}\"";
                     Serilog.Log.Information(msg);
-                    EventAggregator.EventAggregator.GetInstance().SendMessage<AddLogMessage>(new AddLogMessage() { Type = TypeMessage.Information, Message = msg, Date = DateTime.Now });
+                    EventAggregator.EventAggregator.GetInstance().SendMessage(new AddLogMessage() { Type = TypeMessage.Information, Message = msg, Date = DateTime.Now });
                 }
                 catch (Exception ex)
                 {
                     string msg = ExceptionFormatter.LogException(ex, $"Impossible StopService \"{serviceName}\"");
                     Serilog.Log.Error(msg);
-                    EventAggregator.EventAggregator.GetInstance().SendMessage<AddLogMessage>(new AddLogMessage() { Type = TypeMessage.Error, Message = msg, Date = DateTime.Now });
+                    EventAggregator.EventAggregator.GetInstance().SendMessage(new AddLogMessage() { Type = TypeMessage.Error, Message = msg, Date = DateTime.Now });
                     success = false;
                 }
             }
@@ -541,13 +531,13 @@ namespace AgentManager.BLL.Tools
     /// </summary>
     public class ResultProcess
     {
-        public ResultProcess(int exitCode, string StandardOutput)
+        public ResultProcess(int exitCode, string standardOutput)
         {
-            this.exitCode = exitCode;
-            this.StandardOutput = StandardOutput;
+            ExitCode = exitCode;
+            StandardOutput = standardOutput;
         }
 
-        public int exitCode { get; set; }
+        public int ExitCode { get; set; }
         public string StandardOutput { get; set; }
     }
 }
