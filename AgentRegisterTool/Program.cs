@@ -104,15 +104,15 @@ namespace AgentRegisterTool
         /// </summary>
         private static void AddLogHandler(AddLogMessage obj)
         {
-            LogEventLevel eventLogLvel = LogEventLevel.Information;
+            LogEventLevel eventLogLevel = LogEventLevel.Information;
             switch (obj.Type)
             {
-                case TypeMessage.Success: eventLogLvel = LogEventLevel.Information; break;
-                case TypeMessage.Warning: eventLogLvel = LogEventLevel.Warning; break;
-                case TypeMessage.Error: eventLogLvel = LogEventLevel.Error; break;
+                case TypeMessage.Success: eventLogLevel = LogEventLevel.Information; break;
+                case TypeMessage.Warning: eventLogLevel = LogEventLevel.Warning; break;
+                case TypeMessage.Error: eventLogLevel = LogEventLevel.Error; break;
             }
 
-            logger.Write(eventLogLvel, obj.Message);
+            logger.Write(eventLogLevel, obj.Message);
         }
         #endregion
 

@@ -138,7 +138,7 @@ namespace AgentManager.BLL.Tools
                                 continue;
                             }
                             
-                            retValue.DeleteOldFilesAction_Override_OlderThan_InDays = int.Parse(_node.Attributes["value"].Value);
+                            retValue.DeleteOldFilesAction_Override_OlderThan_InDays = val;
 
                             break;
 
@@ -189,11 +189,11 @@ namespace AgentManager.BLL.Tools
                 bool isKeyFinded = false;
                 // SingleOrDefault throws on a duplicated key, and the catch then leaves the file
                 // untouched.
-                var xmlConifgNode = nodes2.Cast<XmlNode>().Where(n => n.Attributes["key"].Value == "DeleteOldFilesAction_Override_OlderThan_InDays").SingleOrDefault();
-                isKeyFinded = xmlConifgNode != null;
+                var xmlConfigNode = nodes2.Cast<XmlNode>().Where(n => n.Attributes["key"].Value == "DeleteOldFilesAction_Override_OlderThan_InDays").SingleOrDefault();
+                isKeyFinded = xmlConfigNode != null;
 
                 if (isKeyFinded)
-                    xmlConifgNode.Attributes["value"].Value = olderThanValue;
+                    xmlConfigNode.Attributes["value"].Value = olderThanValue;
 
                 //Se non la trovo la aggiungo
                 if (!isKeyFinded)

@@ -54,37 +54,35 @@ namespace AgentManager.BLL.Tools
             DirectoryInfo[] dirs = pathCurrentAgent.GetDirectories(dirSourceName);
 
             int i = 0;
-            bool isOnList = false;
+            bool isFree = false;
             // Finds the smallest i from 1 that is taken neither in padded nor in plain form. For
             // root "Agent" with "Agent01" and "Agent2" present, 1 and 2 are taken and i becomes 3,
             // so the copy is "Agent03".
-            while (!isOnList)
+            while (!isFree)
             {
                 i++;
-                bool find = false;
+                bool found = false;
                 foreach (var item in dirs)
                 {
                     if (item.FullName == $"{pathRootAgent}{GetAgentNumeration(i)}" ||
                         item.FullName == $"{pathRootAgent}{i}")
                     {
-                        find = true;
+                        found = true;
                         break;
                     }
                 }
-                if(!find)
-                    isOnList = true;
+                if(!found)
+                    isFree = true;
 
             }
 
 
-            var dirSourceS = pathRootAgent;
             var dirTargetS = $"{pathRootAgent}{GetAgentNumeration(i)}";
 
-            DirectoryInfo dirS = new DirectoryInfo(dirSourceS);
             DirectoryInfo dirT = new DirectoryInfo(dirTargetS);
 
             // Copying comes first because the settings files updated below live in the new folder.
-            CopyDir.CopyAll(dirS, dirT);
+            CopyDir.CopyAll(dirSource, dirT);
 
             //Salvo la porta del remoting
             var port = 1971 + i;
@@ -123,12 +121,8 @@ namespace AgentManager.BLL.Tools
         /// </summary>
         public static void UpdateFromRootAgent(string pathRootAgent, string pathAgent)
         {
-            var dirSource = pathRootAgent;
-            var dirTarget = pathAgent;
-
-
-            DirectoryInfo dirS = new DirectoryInfo(dirSource);
-            DirectoryInfo dirT = new DirectoryInfo(dirTarget);
+            DirectoryInfo dirS = new DirectoryInfo(pathRootAgent);
+            DirectoryInfo dirT = new DirectoryInfo(pathAgent);
 
             CopyDir.UpdateAll(dirS, dirT);
         }

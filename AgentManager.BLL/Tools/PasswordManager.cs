@@ -108,8 +108,8 @@ namespace AgentManager.BLL.Tools
             string holdToBase64 = "";
             for (int i = 0; i <= bytes.Length - 1; i += inputBlockSize)
             {
-                int CurrSize = Math.Min(inputBlockSize, bytes.Length - i);
-                byte[] outArray = new ToBase64Transform().TransformFinalBlock(bytes, i, CurrSize);
+                int currSize = Math.Min(inputBlockSize, bytes.Length - i);
+                byte[] outArray = new ToBase64Transform().TransformFinalBlock(bytes, i, currSize);
                 holdToBase64 += new UTF8Encoding().GetString(outArray);
             }
             return holdToBase64;
